@@ -266,10 +266,10 @@ namespace ModBusTest
                 myProtocol.timeout = config_timeout;
                 myProtocol.retryCnt = config_retries;
                 myProtocol.pollDelay = config_pollDelay;
-                ((MbusTcpMasterProtocol)myProtocol).port = (Int16)config_port;
+                ((MbusIpClientBase)myProtocol).port = (Int16)config_port;
 
                 // try to open Protocol
-                int error = ((MbusTcpMasterProtocol)myProtocol).openProtocol(tbComPort.Text);
+                int error = ((MbusIpClientBase)myProtocol).openProtocol(tbComPort.Text);
                 if (error == 0)
                     lblResult.Text = "Modbus/TCP port opened successfully with parameters: " + tbComPort.Text + ", TCP port " + config_port;
                 else
@@ -645,6 +645,11 @@ namespace ModBusTest
             {
                 MessageBox.Show(ex.Message);
             }
+        }
+
+        private void Button_Click_5(object sender, RoutedEventArgs e)
+        {
+            WriteSingleRegister();
         }
 
         private void WriteSingleRegister()
