@@ -214,9 +214,10 @@ namespace ZenveTro.Modbus.Tests
 
             master.configureStandard32BitMode();
             Assert.Equal(0, master.configureEnron32BitMode(2));
-            Assert.Equal(0, master.writeMultipleRegisters(1, 10, new int[] { 7 }));
+            Assert.Equal(0, master.writeMultipleRegisters(1, 5000, new int[] { 7 }));
             Assert.Equal(0, master.writeMultipleRegisters(2, 5020, new int[] { 8 }));
-            Assert.Equal(new short[] { 7, 0 }, t.Holding[10..12]);
+            // references below 5001 stay 16-bit registers on the slave
+            Assert.Equal(new short[] { 7, 0 }, t.Holding[5000..5002]);
             Assert.Equal(8, t.Enron[5020]);
             Assert.Equal(0, master.configureStandard32BitMode(2));
         }
