@@ -51,7 +51,7 @@ const char *mb_error_text(int code)
     case MB_INVALID_REPLY_ERROR: return "Invalid reply error";
     case MB_REPLY_TIMEOUT_ERROR: return "Reply time-out";
     case MB_SEND_TIMEOUT_ERROR: return "Send time-out";
-    case MB_INVALID_MBAP_ID: return "Invalid MPAB identifier";
+    case MB_INVALID_MBAP_ID: return "Invalid MBAP identifier";
     case MB_LINE_ERROR: return "Serial line error";
     case MB_OVERRUN_ERROR: return "Serial overrun error";
     case MB_MBUS_EXCEPTION_RESPONSE: return "Modbus exception response";
