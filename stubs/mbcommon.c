@@ -65,7 +65,7 @@ const char *mb_error_text(int code)
     }
 }
 
-uint16_t mb_crc16(const uint8_t *p, int n)
+static uint16_t mb_crc16(const uint8_t *p, int n)
 {
     uint16_t crc = 0xFFFF;
     for (int i = 0; i < n; i++) {
@@ -76,7 +76,7 @@ uint16_t mb_crc16(const uint8_t *p, int n)
     return crc;
 }
 
-uint8_t mb_lrc(const uint8_t *p, int n)
+static uint8_t mb_lrc(const uint8_t *p, int n)
 {
     uint8_t sum = 0;
     for (int i = 0; i < n; i++)
@@ -439,7 +439,8 @@ int mb_serial_gap_ms(int baud)
     return ms < 5 ? 5 : ms;
 }
 
-void mb_set_rts(int fd, int on)
+/* Raises or drops RTS; errors from lines without modem control are ignored. */
+static void mb_set_rts(int fd, int on)
 {
     int bit = TIOCM_RTS;
     (void)ioctl(fd, on ? TIOCMBIS : TIOCMBIC, &bit);

@@ -53,8 +53,6 @@ enum { MB_FRAME_TCP, MB_FRAME_RTU, MB_FRAME_ASCII };
 /* Fixed text for a code of either sign; a general text for others. */
 const char *mb_error_text(int code);
 
-uint16_t mb_crc16(const uint8_t *p, int n);
-uint8_t mb_lrc(const uint8_t *p, int n);
 int64_t mb_now_ms(void);
 void mb_sleep_ms(int ms);
 
@@ -91,8 +89,6 @@ int mb_udp_connect(const char *host, int port);
 int mb_serial_open(const char *port, int baud, int dataBits, int stopBits, int parity);
 /* Silence of 3.5 characters at this baud rate in ms, at least 5 ms (pty and scheduler jitter). */
 int mb_serial_gap_ms(int baud);
-/* Raises or drops RTS; errors from lines without modem control are ignored. */
-void mb_set_rts(int fd, int on);
 /* RS485 send: raise RTS, wait rtsDelayUs, write, drain, drop RTS. Same returns as mb_write_all. */
 int mb_write_rs485(int fd, const uint8_t *p, int n, int rtsDelayUs);
 
