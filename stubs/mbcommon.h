@@ -87,6 +87,8 @@ int mb_udp_connect(const char *host, int port);
  * 1/2 stop bits; parity 0 none, 1 odd, 2 even). fd, or -MB_ILLEGAL_ARGUMENT_ERROR for a bad
  * setting, -MB_PORT_NOT_AVAIL when the path doesn't exist, -MB_OPEN_ERR otherwise. */
 int mb_serial_open(const char *port, int baud, int dataBits, int stopBits, int parity);
+/* End-of-frame silence for RTU framing over a TCP stream, in ms. */
+#define MB_TCP_RTU_GAP_MS 10
 /* Silence of 3.5 characters at this baud rate in ms, at least 5 ms (pty and scheduler jitter). */
 int mb_serial_gap_ms(int baud);
 /* RS485 send: raise RTS, wait rtsDelayUs, write, drain, drop RTS. Same returns as mb_write_all. */

@@ -148,7 +148,7 @@ static int io(Master *m, int fr, const uint8_t *out, int n, uint8_t *in, int max
                 : read(m->fd, in + n, 1) == 1 ? 0 : -MB_CONNECTION_WAS_CLOSED;
         r = r < 0 ? r : n;
     } else if (r == 0) {
-        r = mb_read_adu(m->fd, fr, in, max, m->timeout, SERIAL(m) ? mb_serial_gap_ms(m->baud) : 10);
+        r = mb_read_adu(m->fd, fr, in, max, m->timeout, SERIAL(m) ? mb_serial_gap_ms(m->baud) : MB_TCP_RTU_GAP_MS);
     }
     m->lastUse = mb_now_ms();
     if (r == -MB_CONNECTION_WAS_CLOSED)

@@ -500,7 +500,7 @@ static void notify_poll(Slave *s, const char *ip)
 static int serve_stream(Slave *s, int fd, const char *peer)
 {
     uint8_t buf[MB_MAX_ADU], out[MB_MAX_ADU];
-    int gap = s->frameTol ? s->frameTol : s->kind == K_RTU ? mb_serial_gap_ms(s->baud) : 10;
+    int gap = s->frameTol ? s->frameTol : s->kind == K_RTU ? mb_serial_gap_ms(s->baud) : MB_TCP_RTU_GAP_MS;
     int gen = s->gen, n = mb_read_adu(fd, KIND_FRAMING[s->kind], buf, sizeof buf, READ_TIMEOUT_MS, gap);
     if (n < 0)
         return (n == -MB_INVALID_FRAME_ERROR && KIND_FRAMING[s->kind] != MB_FRAME_TCP) ? 0 : -1;
