@@ -254,7 +254,7 @@ static int devid_fc(Table *t, MasterInfo *mi, const uint8_t *q, int qn, uint8_t 
     for (; id <= last; id++) {
         int n = t->devId(id, buf, (int)sizeof buf, mi);
         if (n <= 0)
-            break;
+            continue;
         if (n > (int)sizeof buf)
             n = (int)sizeof buf;
         if (pos + 2 + n > MB_MAX_PDU) {

@@ -830,12 +830,12 @@ namespace ZenveTro.Modbus.Master
             private int cnt;
             
 			/// <summary>
-			/// With the default ANSI charset each char element maps to one native byte, so the
-			/// index arithmetic in getNext counts bytes. The size must match the native list
-			/// layout, and so must the order of the fields around it.
+			/// Each element is one native byte, so the index arithmetic in getNext counts bytes.
+			/// The size must match the native list layout, and so must the order of the fields
+			/// around it.
 			/// </summary>
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst = 369)]
-            private char[] buffer;
+            private byte[] buffer;
             
             private int moreFollowsFlag;
             private int nextObjId;
@@ -884,7 +884,7 @@ namespace ZenveTro.Modbus.Master
                         id = (int)buffer[index++];
                         uint objLen = (uint)buffer[index++];
                         for (int i = 0; i < objLen; i++)
-                            dataBuild.Append(buffer[index++]);
+                            dataBuild.Append((char)buffer[index++]);
                         index++;
 
                         data = dataBuild.ToString();
