@@ -311,6 +311,8 @@ namespace ZenveTro.Modbus.Tests
             t.DeviceIds[2] = "1.0";
             for (int id = 3; id <= 6; id++)
                 t.DeviceIds[id] = new string((char)('a' + id), 100);
+            t.DeviceIds[0x80] = "extended";
+            t.DeviceIds[0x90] = new string('x', 130);
 
             int objId = 0;
             Assert.Equal(0, master.readDeviceIdentification(1, 1, ref objId, out var objects));
@@ -328,9 +330,22 @@ namespace ZenveTro.Modbus.Tests
             Assert.Equal(new string('g', 100), objects[1].data);
             Assert.Equal(-1, objId);
 
-            objId = 1;
+            // an extended stream read skips the ids the table doesn't serve and pages up to 0xFF
+            var all = new System.Collections.Generic.List<MbusMasterFunctions.DeviceIdObject>();
+            objId = 0;
+            for (int page = 0; objId != -1 && page < 10; page++)
+            {
+                Assert.Equal(0, master.readDeviceIdentification(1, 3, ref objId, out objects));
+                all.AddRange(objects);
+            }
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 0x80, 0x90 }, all.ConvertAll(o => o.id));
+            Assert.Equal("extended", all[7].data);
+            Assert.Equal(t.DeviceIds[0x90], all[8].data);
+
+            objId = 0x80;
             Assert.Equal(0, master.readDeviceIdentification(1, 4, ref objId, out objects));
-            Assert.Equal("Test slave", Assert.Single(objects).data);
+            Assert.Equal(0x80, Assert.Single(objects).id);
+            Assert.Equal("extended", objects[0].data);
         }
 
         [Fact]
