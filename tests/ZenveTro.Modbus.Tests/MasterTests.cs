@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using Xunit;
@@ -331,7 +332,7 @@ namespace ZenveTro.Modbus.Tests
             Assert.Equal(-1, objId);
 
             // an extended stream read skips the ids the table doesn't serve and pages up to 0xFF
-            var all = new System.Collections.Generic.List<MbusMasterFunctions.DeviceIdObject>();
+            var all = new List<MbusMasterFunctions.DeviceIdObject>();
             objId = 0;
             for (int page = 0; objId != -1 && page < 10; page++)
             {
