@@ -914,7 +914,8 @@ namespace ZenveTro.Modbus.Master
 
         /// <summary>
         /// objId goes in as the first object to request. On return it is the id to ask for next, or
-        /// -1 when the device reports nothing more follows. The loop overwrites it with each
+        /// -1 when the device reports nothing more follows or the call fails, which also leaves
+        /// objArr empty. The loop overwrites it with each
         /// object's id as well, so its input value is lost even on an early return.
         /// </summary>
         public int readDeviceIdentification(int slaveAddr, int accessType, ref int objId, out DeviceIdObject[] objArr)
@@ -931,12 +932,13 @@ namespace ZenveTro.Modbus.Master
                 string data;
 
                 List<DeviceIdObject> objects = new List<DeviceIdObject>();
-                while (objectIdList.getNext(out objId, out data))
+                // A failed call need not fill the block, so it is read only on success.
+                while (ret == 0 && objectIdList.getNext(out objId, out data))
                     objects.Add(new DeviceIdObject(objId, data));
                 
                 // The next id from the list is kept only when the device signals more objects.
-                // Otherwise -1 tells the caller to stop paging.
-                if (!objectIdList.moreToFollow())
+                // Otherwise, or when the call failed, -1 tells the caller to stop paging.
+                if (ret != 0 || !objectIdList.moreToFollow())
                     objId = -1;
 
                 objArr = objects.ToArray();
