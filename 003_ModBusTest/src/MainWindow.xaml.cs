@@ -56,10 +56,10 @@ namespace ModBusTest
         /// </summary>
         private void OpenConnection()
         {
-            // The transport is chosen only by whether the text contains "com", ignoring case.
-            // "COM3" opens a serial port, and any other text, such as a host name, is treated as a
-            // TCP host.
-            if (tbComPort.Text.ToLower().Contains("com"))
+            // The transport is chosen only by whether the text ends in "com" and a number,
+            // ignoring case. "COM3" or "\\.\COM10" opens a serial port, and any other text, such
+            // as the host name "plc.example.com", is treated as a TCP host.
+            if (System.Text.RegularExpressions.Regex.IsMatch(tbComPort.Text, @"com\d+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 cmdOpenSerial_Click();
             else
                 cmdOpenTCP_Click();
@@ -348,11 +348,12 @@ namespace ModBusTest
                 float[] modBuff = new float[1];
 
                 // The value is parsed with the current culture, so the decimal separator follows
-                // system settings. Only this single value is placed in the buffer.
+                // system settings. Only this single value is placed in the buffer, so one value
+                // is written whatever the count field holds.
                 modBuff[0] = Convert.ToSingle(tbWriteInputValue.Text);
 
                 Poll_Result = myProtocol.writeMultipleRegisters(Convert.ToInt16(tbSlaveAddr.Text),
-                    Convert.ToInt16(tbRefNumber.Text), modBuff, Convert.ToInt16(tbNumOfRegisters.Text));
+                    Convert.ToInt16(tbRefNumber.Text), modBuff, modBuff.Length);
 
                 if (Poll_Result == 0)
                     lblResult.Text = "Completed OK";
