@@ -245,9 +245,9 @@ namespace ZenveTro.Modbus.Master
                 numRegs = wordLimit;
             }
 
-            // Fill pads the result to wordLimit only below the 125 cap. For example, "AB" with
-            // limit 4 and fill gives 4 registers, but with limit 200 it gives 1.
-            if (fill && (wordLimit != 125))
+            // Fill pads the result to wordLimit, after the 125 cap. For example, "AB" with limit 4
+            // and fill gives 4 registers, and with limit 200 it gives 125.
+            if (fill)
             {
                 numRegs = wordLimit;
             }

@@ -23,7 +23,8 @@ namespace ZenveTro.Modbus.Slave {
         /// </summary>
         public MbusRtuOverTcpSlaveProtocol() {
             // The base constructor has already created a TCP handle and registered callbacks on
-            // it; that handle is replaced here by the RTU-over-TCP one.
+            // it; that handle is destroyed and replaced here by the RTU-over-TCP one.
+            mbusSlave_destroyProtocol(mbusHdl);
             mbusHdl = mbusSlave_createRtuOverTcpProtocol();
             // A zero handle means the RTU-over-TCP object was not created, so construction must
             // stop before callbacks are configured.

@@ -18,7 +18,7 @@ namespace ZenveTro.Modbus.Slave
         }
 
         [DllImport("libmbusslave", EntryPoint = "mbusSlave_destroyProtocol")]
-        private static extern void mbusSlave_destroyProtocol(IntPtr mbusHdl);
+        internal static extern void mbusSlave_destroyProtocol(IntPtr mbusHdl);
 
         [DllImport("libmbusslave", EntryPoint = "mbusSlave_configureCallbacks")]
         private static extern int mbusSlave_configureCallbacks(IntPtr mbusHdl, int slaveAddr, ReadHoldingRegistersTableDel readHoldingRegistersTableVar, WriteHoldingRegistersTableDel writeHoldingRegistersTableVar, ReadInputRegistersTableDel readInputRegistersTableVar, ReadCoilsTableDel readCoilsTableVar, WriteCoilsTableDel writeCoilsTableVar, ReadInputDiscretesTableDel readInputDiscretesTableVar, ReadEnronRegistersTableDel readEnronRegistersTableVar, WriteEnronRegistersTableDel writeEnronRegistersTableVar, ReadExceptionStatusDel readExceptionStatusVar, TimeOutHandlerDel timeOutHandlerVar, ReadFileRecordDel readFileRecordVar, WriteFileRecordDel writeFileRecordVar, ReportSlaveIdDel reportSlaveIdVar, ReportRunIndicatorStatusDel reportRunIndicatorStatusVar, ReadDeviceIdentificationDel readDeviceIdentificationVar);

@@ -243,7 +243,7 @@ namespace ZenveTro.Modbus.Slave {
             }
             // fill on request => ignore string length, just fill requested registers
             // (limit for this is Modbus packet size of 125 registers)
-            if (fill && (wordLimit != 125)) {
+            if (fill) {
                 wordCnt = wordLimit;
             }
 

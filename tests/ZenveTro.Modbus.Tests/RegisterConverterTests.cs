@@ -66,8 +66,8 @@ namespace ZenveTro.Modbus.Tests
             Assert.Equal(new short[] { 0x4241, 0x43, 0, 0 }, Call(c, "ToInt16", "ABC", 4, true));
             // text past the limit is cut off
             Assert.Equal(new short[] { 0x4548, 0x4C4C }, Call(c, "ToInt16", "HELLO", 2, false));
-            // limits above 125 are capped, and at the cap fill does not pad
-            Assert.Single((short[])Call(c, "ToInt16", "AB", 200, true));
+            // limits above 125 are capped, and fill pads to the cap
+            Assert.Equal(125, ((short[])Call(c, "ToInt16", "AB", 200, true)).Length);
             Assert.Equal(125, ((short[])Call(c, "ToInt16", new string('x', 300), 300, false)).Length);
         }
 
