@@ -145,7 +145,7 @@ namespace ZenveTro.Modbus.Master
         {
             // Masking with 0xffff stops sign extension of the low word. Without it, a negative low
             // word would set the upper 16 bits. For example, {0x5678, 0x1234} gives 0x12345678.
-            return (Int32)((0xffff & regArr[startIndex]) | (0xffff & regArr[startIndex + 1]) << 16);
+            return (0xffff & regArr[startIndex]) | (0xffff & regArr[startIndex + 1]) << 16;
         }
 
         /// <summary>
@@ -270,18 +270,18 @@ namespace ZenveTro.Modbus.Master
             // Bits are produced least significant first within each byte. For example, 0x05 gives
             // true, false, true, and then five falses.
             bool[] bitVal = new bool[byteArr.Length * 8];
-            int byteIdx = 0;
+            int bitIdx = 0;
             // This starts at -1 because it is incremented at bit 0 of each byte, before first use.
             int arrIdx = -1;
-            while (byteIdx < bitVal.Length)
+            while (bitIdx < bitVal.Length)
             {
-                int bitIdx = byteIdx % 8;
-                if (bitIdx == 0)
+                int bitInByte = bitIdx % 8;
+                if (bitInByte == 0)
                 {
                     arrIdx++;
                 }
-                bitVal[byteIdx] =((byteArr[arrIdx] >> bitIdx) & 1) == 1; 
-                byteIdx++;
+                bitVal[bitIdx] =((byteArr[arrIdx] >> bitInByte) & 1) == 1; 
+                bitIdx++;
             }
             return bitVal;
         }
@@ -330,8 +330,8 @@ namespace ZenveTro.Modbus.Master
             int arrIdx = -1;
             while (bitIdx < bits.Length)
             {
-                int byteIdx = bitIdx % 8;
-                if (byteIdx == 0)
+                int bitInByte = bitIdx % 8;
+                if (bitInByte == 0)
                 {
                     arrIdx++;
                 }
@@ -339,7 +339,7 @@ namespace ZenveTro.Modbus.Master
                 if (bits[bitIdx])
                 {
                     // Bit i goes into bit (i % 8) of byte i / 8, the inverse of ToBits.
-                    bytes[arrIdx] |= (byte)(1 << byteIdx);
+                    bytes[arrIdx] |= (byte)(1 << bitInByte);
                 }
                 bitIdx++;
             }
@@ -358,8 +358,8 @@ namespace ZenveTro.Modbus.Master
             int arrIdx = -1;
             while (bitIdx < bits.Length)
             {
-                int byteIdx = bitIdx % 8;
-                if (byteIdx == 0)
+                int bitInByte = bitIdx % 8;
+                if (bitInByte == 0)
                 {
                     arrIdx++;
                 }
@@ -367,7 +367,7 @@ namespace ZenveTro.Modbus.Master
                 if (bits[bitIdx])
                 {
                     // For bit 7, 1 << 7 is 128, which becomes -128 under the unchecked sbyte cast.
-                    bytes[arrIdx] |= (sbyte)(1 << byteIdx);
+                    bytes[arrIdx] |= (sbyte)(1 << bitInByte);
                 }
                 bitIdx++;
             }
