@@ -479,7 +479,7 @@ namespace ZenveTro.Modbus.Master
 
         public int writeSingleRegister(int slaveAddr, int regAddr, Int16 regVal)
         {
-            return mbusMaster_writeSingleRegister(mbusHdl, slaveAddr, regAddr, (short) regVal);
+            return mbusMaster_writeSingleRegister(mbusHdl, slaveAddr, regAddr, regVal);
         }
 
         /// <summary>
@@ -879,10 +879,10 @@ namespace ZenveTro.Modbus.Master
                     // zero-length object also stops the walk. On that path id becomes nextObjId as
                     // read from native memory, which the caller then passes back as the
                     // continuation id.
-                    if ((int)buffer[index + 1] != 0)
+                    if (buffer[index + 1] != 0)
                     {
-                        id = (int)buffer[index++];
-                        uint objLen = (uint)buffer[index++];
+                        id = buffer[index++];
+                        uint objLen = buffer[index++];
                         for (int i = 0; i < objLen; i++)
                             dataBuild.Append((char)buffer[index++]);
                         index++;

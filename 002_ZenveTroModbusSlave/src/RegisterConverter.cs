@@ -48,8 +48,8 @@ namespace ZenveTro.Modbus.Slave {
         public static short[] ToInt16(uint intVal) {
             short[] regArr = new short[2];
             
-            regArr[0] = (short)(intVal & (uint)0xffff);       // [0]   Low part
-            regArr[1] = (short)((intVal >> 16) & (uint)0xffff); // [1] High part
+            regArr[0] = (short)(intVal & 0xffff);       // [0]   Low part
+            regArr[1] = (short)((intVal >> 16) & 0xffff); // [1] High part
             return regArr;
         }
 
@@ -89,8 +89,8 @@ namespace ZenveTro.Modbus.Slave {
         /// <param name="regArr">target register array for conversion</param>
         /// <param name="startIndex">register starting index</param>
         public static void ToInt16(uint intVal, short[] regArr, int startIndex) {
-            regArr[startIndex] = (short)(intVal & (uint)0xffff); // Low part
-            regArr[startIndex + 1] = (short)((intVal >> 16) & (uint)0xffff); // High part
+            regArr[startIndex] = (short)(intVal & 0xffff); // Low part
+            regArr[startIndex + 1] = (short)((intVal >> 16) & 0xffff); // High part
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace ZenveTro.Modbus.Slave {
         public static int ToInt32(short[] regArr, int startIndex) {
             // The low register is masked to stop sign extension; the high register shifts its sign
             // into bit 31. [0]=-1 and [1]=0 give 65535.
-            return (int)((regArr[startIndex] & 0xffff) |  ((regArr[startIndex + 1] << 16)));
+            return (regArr[startIndex] & 0xffff) |  ((regArr[startIndex + 1] << 16));
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace ZenveTro.Modbus.Slave {
 
             for (int i = 0;  i < bitArr.Length; i ++) {
                 int ii = i % 8;
-                bitArr[i] = (((byteArr[(i - ii) / 8] >> ii) & 0x01) == 1) ? true : false;
+                bitArr[i] = ((byteArr[(i - ii) / 8] >> ii) & 0x01) == 1;
             }
             return bitArr;
         }

@@ -224,7 +224,7 @@ namespace ZenveTro.Modbus.Slave
             _masterInfo = (MasterInfo)Marshal.PtrToStructure(masterInfoPtr, typeof(MasterInfo));
 
             short[] regArr = new short[refCnt];
-            int result = readHoldingRegistersTable(startRef, regArr) ? (int)1 : (int)0;
+            int result = readHoldingRegistersTable(startRef, regArr) ? 1 : 0;
             Marshal.Copy(regArr, 0, regArrPtr, refCnt);
 
             // out-path, no action needed
@@ -277,7 +277,7 @@ namespace ZenveTro.Modbus.Slave
             _masterInfo = (MasterInfo)Marshal.PtrToStructure(masterInfoPtr, typeof(MasterInfo));
 
             int[] regArr = new int[refCnt];
-            int result = readEnronRegistersTable(startRef, regArr) ? (int)1 : (int)0;
+            int result = readEnronRegistersTable(startRef, regArr) ? 1 : 0;
             Marshal.Copy(regArr, 0, int32ArrPtr, refCnt);
 
             // out-path, no action needed
@@ -332,7 +332,7 @@ namespace ZenveTro.Modbus.Slave
             _masterInfo = (MasterInfo)Marshal.PtrToStructure(masterInfoPtr, typeof(MasterInfo));
 
             short[] regArr = new short[refCnt];
-            int result = readInputRegistersTable(startRef, regArr) ? (int)1: (int)0;
+            int result = readInputRegistersTable(startRef, regArr) ? 1 : 0;
             Marshal.Copy(regArr, 0, regArrPtr, refCnt);
             // out-path, no action needed
 
@@ -358,7 +358,7 @@ namespace ZenveTro.Modbus.Slave
 
             bool[] bitArr = new bool[refCnt];
             byte[] tmp = new byte[refCnt];
-            int result = readCoilsTable(startRef, bitArr) ? (int)1 : (int)0;
+            int result = readCoilsTable(startRef, bitArr) ? 1 : 0;
             for(int i = 0; i < refCnt; i++)
             	tmp[i] = (byte)(bitArr[i] ?  1 : 0);			// conversion to 0/1
             Marshal.Copy(tmp, 0, byteArrPtr, refCnt);
@@ -389,7 +389,7 @@ namespace ZenveTro.Modbus.Slave
             byte[] tmp = new byte[refCnt];
             Marshal.Copy(byteArrPtr, tmp, 0, refCnt);
             for (int i = 0; i < refCnt; i++)
-                bitArr[i] = tmp[i] == 0 ? false : true; // conversion from 0/1
+                bitArr[i] = tmp[i] != 0; // conversion from 0/1
 
             if (writeCoilsTable(startRef, bitArr) == false)
                 return 0;
@@ -417,7 +417,7 @@ namespace ZenveTro.Modbus.Slave
 
             bool[] bitArr = new bool[refCnt];
             byte[] tmp = new byte[refCnt];
-            int result = readInputDiscretesTable(startRef, bitArr)? (int)1: (int)0;
+            int result = readInputDiscretesTable(startRef, bitArr)? 1 : 0;
             for(int i = 0; i < refCnt; i++)
             	tmp[i] = (byte)(bitArr[i] ?  1 : 0);			// conversion to 0/1
             Marshal.Copy(tmp, 0, byteArrPtr, refCnt);
@@ -447,7 +447,7 @@ namespace ZenveTro.Modbus.Slave
 
             // call protected function that may internally be overloaded
             short[]  regArr   = new short[refCnt];
-            int      result   = readFileRecord(refType, fileNo, startRef, regArr) ? (int)1: (int)0;
+            int      result   = readFileRecord(refType, fileNo, startRef, regArr) ? 1 : 0;
             Marshal.Copy(regArr, 0,regArrPtr, refCnt);
 
             // out-path, no action needed

@@ -310,7 +310,7 @@ namespace ModBusTest
                         // For example, 12.5 shows as "12.50", 0.25 as ".25" and 123.456 as
                         // "123.46". Refs are numbered from the start address, so ref 100 with a
                         // count of 3 prints 100, 101 and 102.
-                        lblResult.Text += "Ref: " + (Convert.ToInt16(tbRefNumber.Text) + i) + "  Value:  " + Convert.ToString(modBuff[i].ToString("###.00")) + System.Environment.NewLine;
+                        lblResult.Text += "Ref: " + (Convert.ToInt16(tbRefNumber.Text) + i) + "  Value:  " + modBuff[i].ToString("###.00") + System.Environment.NewLine;
                     }
                 }
                 else
