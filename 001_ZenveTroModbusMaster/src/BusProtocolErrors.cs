@@ -204,14 +204,10 @@ namespace ZenveTro.Modbus.Master
         public static String getBusProtocolErrorText(int errCode)
         {
             // The returned pointer refers to text owned by the native library; it is only read
-            // here and never freed from managed code.
-            IntPtr errorMessagePtr = mbusMaster_getErrorText(errCode);
-
-            // Copies the native ANSI text into a managed string. A null pointer yields null, so
-            // callers should allow a null result for codes the driver has no text for.
-            String errorText = Marshal.PtrToStringAnsi(errorMessagePtr);
-
-            return errorText;
+            // here and never freed from managed code. Its ANSI text is copied into a managed
+            // string. A null pointer yields null, so callers should allow a null result for codes
+            // the driver has no text for.
+            return Marshal.PtrToStringAnsi(mbusMaster_getErrorText(errCode));
         }
 
 	}

@@ -1119,8 +1119,7 @@ namespace ZenveTro.Modbus.Master
         /// </summary>
         public static string getPackageVersion()
         {
-            IntPtr verStr = mbusMaster_getPackageVersion();
-            return Marshal.PtrToStringAnsi(verStr);
+            return Marshal.PtrToStringAnsi(mbusMaster_getPackageVersion());
         }
     }
 }

@@ -291,10 +291,7 @@ namespace ZenveTro.Modbus.Slave {
         /// <param name="byteVal">value to expand</param>
         /// <returns>8 expanded boolean bits containing bit values from the byte</returns>
         public static bool[] ToBits(byte byteVal) {
-            byte []byteArr = new byte[1];
-            
-            byteArr[0] = byteVal;
-            return ToBits(byteArr);
+            return ToBits(new byte[] { byteVal });
         }
 
         /// <summary>
@@ -303,11 +300,8 @@ namespace ZenveTro.Modbus.Slave {
         /// <param name="byteVal">value to expand</param>
         /// <returns>8 expanded boolean bits containing bit values from the byte</returns>
         public static bool[] ToBits(sbyte byteVal) {
-            byte []byteArr = new byte[1];
-            
             // A negative value keeps its bits; -1 becomes 0xFF and expands to eight true values.
-            byteArr[0] = (byte)byteVal;
-            return ToBits(byteArr);
+            return ToBits(new byte[] { (byte)byteVal });
         }
 
         /// <summary>
@@ -354,11 +348,8 @@ namespace ZenveTro.Modbus.Slave {
         /// <param name="values">array of bits to pack</param>
         /// <returns>a byte</returns>
         public static byte ToByte(bool[] values) {
-            byte []byteArr;
-            
-            byteArr = ToBytes(values);
             // Only the first 8 values are used; an empty array throws IndexOutOfRangeException.
-            return byteArr[0];
+            return ToBytes(values)[0];
         }
 
         /// <summary>
@@ -367,11 +358,8 @@ namespace ZenveTro.Modbus.Slave {
         /// <param name="values">array of bits to pack</param>
         /// <returns>a signed byte</returns>
         public static sbyte ToSByte(bool[] values) {
-            sbyte []byteArr;
-            
-            byteArr = ToSBytes(values);
             // An empty array throws IndexOutOfRangeException, as with ToByte.
-            return byteArr[0];
+            return ToSBytes(values)[0];
         }
         #endregion
     }
