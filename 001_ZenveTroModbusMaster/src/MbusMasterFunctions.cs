@@ -802,13 +802,13 @@ namespace ZenveTro.Modbus.Master
 
             switch (ret)
             {
-                // A return of 0 or 0x83 keeps the echo buffer as filled. Any other code replaces
-                // it with an empty array, so callers never see a partly written echo on those
-                // codes.
-                case 0x00:
+                // Success or an invalid reply (an echo that differs from the query) keeps the echo
+                // buffer as filled. Any other code replaces it with an empty array, so callers
+                // never see a partly written echo on those codes.
+                case BusProtocolErrors.FTALK_SUCCESS:
                     break;
 
-                case 0x83:
+                case BusProtocolErrors.FTALK_INVALID_REPLY_ERROR:
                     break;
 
                 default:

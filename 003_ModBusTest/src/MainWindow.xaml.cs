@@ -142,40 +142,40 @@ namespace ModBusTest
                 switch (cbParity.SelectedIndex)
                 {
                     case 0:
-                        parity = 0; // none
+                        parity = MbusSerialClientBase.SER_PARITY_NONE;
                         break;
                     case 1:
-                        parity = 2; // even
+                        parity = MbusSerialClientBase.SER_PARITY_EVEN;
                         break;
                     case 2:
-                        parity = 1; // odd
+                        parity = MbusSerialClientBase.SER_PARITY_ODD;
                         break;
                     default:
-                        parity = 0; // none
+                        parity = MbusSerialClientBase.SER_PARITY_NONE;
                         break;
                 }
                 switch (cbDatabits.SelectedIndex)
                 {
                     case 0:
-                        databits = 8;
+                        databits = MbusSerialClientBase.SER_DATABITS_8;
                         break;
                     case 1:
-                        databits = 7;
+                        databits = MbusSerialClientBase.SER_DATABITS_7;
                         break;
                     default:
-                        databits = 8;
+                        databits = MbusSerialClientBase.SER_DATABITS_8;
                         break;
                 }
                 switch (cbStopbits.SelectedIndex)
                 {
                     case 0:
-                        stopbits = 1;
+                        stopbits = MbusSerialClientBase.SER_STOPBITS_1;
                         break;
                     case 1:
-                        stopbits = 2;
+                        stopbits = MbusSerialClientBase.SER_STOPBITS_2;
                         break;
                     default:
-                        stopbits = 1;
+                        stopbits = MbusSerialClientBase.SER_STOPBITS_1;
                         break;
                 }
 
